@@ -1,0 +1,11 @@
+namespace CyroDex.Core.Models.Chat;
+
+/// <summary>
+/// Who authored a chat message.
+/// </summary>
+public enum ChatRole
+{
+    User,
+    Assistant,
+    System
+}
