@@ -8,5 +8,5 @@ public enum DatabaseType
     SqlServer,
     MySql,
     PostgreSql,
-    Sqlite
+    SQLite
 }

@@ -17,7 +17,11 @@ public class AssistanceDocument
     /// </summary>
     public DateTime UploadedAt { get; set; } = DateTime.Now;
     
-    public DocumentType Type { get; set; } = DocumentType.Other;
+    public DocumentType DocumentType { get; set; } = DocumentType.Other;
+    public string FileType { get; set; } = string.Empty;
+    public long FileSizeBytes { get; set; }
+    public bool IsSource { get; set; }
+    public string? Summary { get; set; }
     
     /// <summary>
     /// New documents start enabled; set false to keep a document without using it.

@@ -16,8 +16,8 @@ public class AiProviderFactory
         return providerType switch
         {
             AiProviderType.Anthropic => new AnthropicProviderService(),
-            AiProviderType.OpenAi => new OpenAiProviderService(),
-            AiProviderType.AzureOpenAi => new OpenAiProviderService(),
+            AiProviderType.OpenAI => new OpenAiProviderService(),
+            AiProviderType.AzureOpenAI => new OpenAiProviderService(),
             AiProviderType.Ollama => new OllamaProviderService(),
             _ => throw new NotSupportedException($"AI provider {providerType} is not supported")
         };

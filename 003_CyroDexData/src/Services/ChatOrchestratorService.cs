@@ -70,7 +70,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
         {
             Role = ChatRole.System,
             Content = systemPrompt,
-            MessageType = ChatMessageType.Normal
+            MessageType = ChatMessageType.Text
         };
         ConversationHistory.Add(systemMessage);
 
@@ -97,7 +97,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
         {
             Role = ChatRole.User,
             Content = message,
-            MessageType = ChatMessageType.Normal
+            MessageType = ChatMessageType.Text
         };
         ConversationHistory.Add(userMessage);
         OnMessageReceived?.Invoke(this, userMessage);
@@ -110,7 +110,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
             {
                 Role = ChatRole.Assistant,
                 Content = "I'm sorry, but no AI provider is configured. Please configure an AI provider in the settings first.",
-                MessageType = ChatMessageType.Normal
+                MessageType = ChatMessageType.Text
             };
             ConversationHistory.Add(errorMessage);
             OnMessageReceived?.Invoke(this, errorMessage);
@@ -145,7 +145,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
             {
                 Role = ChatRole.Assistant,
                 Content = $"I encountered an error: {ex.Message}. Please try again.",
-                MessageType = ChatMessageType.Normal
+                MessageType = ChatMessageType.Text
             };
             ConversationHistory.Add(errorMessage);
             OnMessageReceived?.Invoke(this, errorMessage);
@@ -160,7 +160,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
         {
             Role = ChatRole.User,
             Content = message,
-            MessageType = ChatMessageType.Normal
+            MessageType = ChatMessageType.Text
         };
         ConversationHistory.Add(userMessage);
         OnMessageReceived?.Invoke(this, userMessage);
@@ -242,7 +242,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
                         {
                             Role = ChatRole.System,
                             Content = $"User approved mapping: {mapping.SourceTable} -> {mapping.TargetTable}",
-                            MessageType = ChatMessageType.Normal
+                            MessageType = ChatMessageType.Text
                         });
                     }
                 }
@@ -261,7 +261,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
                         {
                             Role = ChatRole.System,
                             Content = $"User rejected mapping: {mapping.SourceTable} -> {mapping.TargetTable}",
-                            MessageType = ChatMessageType.Normal
+                            MessageType = ChatMessageType.Text
                         });
                     }
                 }
@@ -459,15 +459,15 @@ public class ChatOrchestratorService : IChatOrchestratorService
             return ChatMessageType.MappingSuggestion;
 
         if (lowerResponse.Contains("issue") || lowerResponse.Contains("warning") || lowerResponse.Contains("error"))
-            return ChatMessageType.WarningOrIssue;
+            return ChatMessageType.IssueReport;
 
         if (lowerResponse.Contains("approved") || lowerResponse.Contains("confirmed"))
             return ChatMessageType.Approval;
 
         if (lowerResponse.Contains("please") && (lowerResponse.Contains("confirm") || lowerResponse.Contains("choose")))
-            return ChatMessageType.QuestionForUser;
+            return ChatMessageType.ActionRequired;
 
-        return ChatMessageType.Normal;
+        return ChatMessageType.Text;
     }
 
     private async Task ProcessAiResponseForMappingChanges(string response)

@@ -23,7 +23,7 @@ public class DatabaseConnectionFactory
             DatabaseType.SqlServer => new SqlServerConnectionService(),
             DatabaseType.MySql => new MySqlConnectionService(),
             DatabaseType.PostgreSql => new PostgreSqlConnectionService(),
-            DatabaseType.Sqlite => new SqliteConnectionService(),
+            DatabaseType.SQLite => new SqliteConnectionService(),
             _ => throw new NotSupportedException($"Database type {databaseType} is not supported")
         };
     }

@@ -30,7 +30,7 @@ public class MigrationService : IMigrationService
             SourceConnectionId = source.Id,
             TargetConnectionId = target.Id,
             TableMappings = mappings,
-            Status = MigrationStatus.Pending
+            Status = MigrationStatus.NotStarted
         };
 
         // Assign execution order by list position where none is set
@@ -104,7 +104,7 @@ GO
             TotalTables = plan.TableMappings.Count
         };
 
-        plan.Status = MigrationStatus.Running;
+        plan.Status = MigrationStatus.Migrating;
         plan.StartedAt = DateTime.UtcNow;
 
         var sourceService = _connectionFactory.GetService(source);

@@ -5,7 +5,6 @@ using CyroDex.Core.Interfaces;
 using CyroDex.Core.Models;
 using CyroDex.Core.Models.Mapping;
 using CyroDex.Core.Models.Schema;
-using CyroDex.Core.Models.Settings;
 using CyroDex.Core.Services;
 using CyroDex.Data.Providers;
 

@@ -10,5 +10,6 @@ public enum ChatMessageType
     IssueReport,
     ProgressUpdate,
     ValidationResult,
-    ActionRequired
+    ActionRequired,
+    Approval
 }

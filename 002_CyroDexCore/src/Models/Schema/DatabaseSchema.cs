@@ -37,3 +37,43 @@ public class TableSchema
     public long RowCount { get; set; }
     public string? Description { get; set; }
 }
+
+/// <summary>
+/// Schema information for a table column.
+/// </summary>
+public class ColumnSchema
+{
+    public string ColumnName { get; set; } = string.Empty;
+    public string DataType { get; set; } = string.Empty;
+    public int? MaxLength { get; set; }
+    public int? Precision { get; set; }
+    public int? Scale { get; set; }
+    public bool IsNullable { get; set; }
+    public bool IsPrimaryKey { get; set; }
+    public bool IsIdentity { get; set; }
+    public string? DefaultValue { get; set; }
+}
+
+public class PrimaryKeySchema
+{
+    public string ConstraintName { get; set; } = string.Empty;
+    public List<string> Columns { get; set; } = new();
+}
+
+public class ForeignKeySchema
+{
+    public string ConstraintName { get; set; } = string.Empty;
+    public string ColumnName { get; set; } = string.Empty;
+    public string ReferencedTable { get; set; } = string.Empty;
+    public string ReferencedColumn { get; set; } = string.Empty;
+    public string? OnDelete { get; set; }
+    public string? OnUpdate { get; set; }
+}
+
+public class IndexSchema
+{
+    public string IndexName { get; set; } = string.Empty;
+    public bool IsUnique { get; set; }
+    public bool IsClustered { get; set; }
+    public List<string> Columns { get; set; } = new();
+}

@@ -1,0 +1,7 @@
+namespace CyroDex.Tests;
+
+public class TokenEstimatorTests
+{
+    [Fact]
+    public void Placeholder() { }
+}
