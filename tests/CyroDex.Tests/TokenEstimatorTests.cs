@@ -1,7 +1,0 @@
-namespace CyroDex.Tests;
-
-public class TokenEstimatorTests
-{
-    [Fact]
-    public void Placeholder() { }
-}
