@@ -169,9 +169,15 @@ public class ChatOrchestratorService : IChatOrchestratorService
         var activeProvider = await _settingsService.GetActiveAiProviderAsync();
         if (activeProvider == null)
         {
-            // This path adds nothing to ConversationHistory, unlike the non-streaming path, which
-            // records the "no provider" reply as an assistant message.
-            yield return "I'm sorry, but no AI provider is configured. Please configure an AI provider in the settings first.";
+            var errorMessage = new ChatMessage
+            {
+                Role = ChatRole.Assistant,
+                Content = "I'm sorry, but no AI provider is configured. Please configure an AI provider in the settings first.",
+                MessageType = ChatMessageType.Text
+            };
+            ConversationHistory.Add(errorMessage);
+            OnMessageReceived?.Invoke(this, errorMessage);
+            yield return errorMessage.Content;
             yield break;
         }
 

@@ -404,15 +404,13 @@ public class SchemaAnalyzerService : ISchemaAnalyzerService
             // Find JSON in response (AI might include extra text)
             var jsonStart = response.IndexOf('{');
             var jsonEnd = response.LastIndexOf('}');
-            if (jsonStart < 0 || jsonEnd < 0)
+            if (jsonStart < 0 || jsonEnd < jsonStart)
             {
                 return GenerateFallbackMappings(sourceSchema, targetSchema);
             }
             
             // The slice runs from the first '{' to the last '}', so chatter before and after the
-            // JSON is dropped. If the reply has a '}' before its first '{', jsonEnd is smaller
-            // than jsonStart and Substring throws ArgumentOutOfRangeException, which the
-            // JsonException handler below does not catch.
+            // JSON is dropped.
             var json = response.Substring(jsonStart, jsonEnd - jsonStart + 1);
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
@@ -533,9 +531,9 @@ public class SchemaAnalyzerService : ISchemaAnalyzerService
         {
             var jsonStart = response.IndexOf('{');
             var jsonEnd = response.LastIndexOf('}');
-            if (jsonStart < 0 || jsonEnd < 0)
+            if (jsonStart < 0 || jsonEnd < jsonStart)
             {
-                // When the reply contains no braces, it is treated as "no issues found" instead of
+                // When the reply holds no {...} span, it is treated as "no issues found" instead of
                 // an error.
                 return issues;
             }
