@@ -81,7 +81,11 @@ internal static class ProviderHttp
         using var response = await SendAsync(request, cancellationToken);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellationToken));
         while (await reader.ReadLineAsync(cancellationToken) is { } line)
+        {
+            // A line already buffered is returned without looking at the token, so check it here.
+            cancellationToken.ThrowIfCancellationRequested();
             if (line.Length > 0) yield return line;
+        }
     }
 
     /// <summary>
