@@ -10,7 +10,7 @@ public static class Answers
 {
     private record Table(string Name, List<(string Name, string Type)> Columns);
 
-    private static readonly HashSet<string> StopWords = ["the", "and", "for", "with", "from", "all", "into", "their", "them", "our", "want", "data", "migrate", "about", "what", "which", "tell", "are", "how"];
+    private static readonly HashSet<string> StopWords = ["the", "and", "for", "with", "from", "all", "into", "their", "them", "our", "want", "data", "migrate", "move", "about", "what", "which", "tell", "are", "how"];
 
     public static string Reply(string system, string user)
     {
@@ -122,7 +122,8 @@ public static class Answers
     /// </summary>
     private static string Tables(string prompt)
     {
-        var terms = Words(Between(prompt, "User's migration requirement:", "Source database tables").Replace("Expanded search terms (synonyms):", "")).Select(Singular).ToList();
+        var terms = Words(Between(prompt, "User's migration requirement:", "Source database tables").Replace("Expanded search terms (synonyms):", ""))
+            .SelectMany(w => new[] { w, Singular(w) }).Distinct().ToList();
         JsonArray Pick(string list) => Array(list[(list.IndexOf(':') + 1)..].Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Where(t => terms.Any(Bare(t).ToLowerInvariant().Contains)));
         var source = Pick(Between(prompt, "Source database tables", "Target database tables"));
