@@ -66,6 +66,3 @@ public class SettingsServiceTests
         Assert.DoesNotContain(await _settings.GetAssistanceDocumentsAsync(), d => d.Id == document.Id);
     }
 }
-
-[CollectionDefinition("ActiveProvider", DisableParallelization = true)]
-public class ActiveProviderCollection { }
