@@ -1,4 +1,5 @@
 using Bunit;
+using CyroDex.Core.Enums;
 using CyroDex.Maui;
 using CyroDex.UI.Pages;
 
@@ -10,8 +11,11 @@ namespace CyroDex.Tests;
 [Collection("ActiveProvider")]
 public class PageTests : BunitContext
 {
-    public PageTests()
+    private readonly AiStandInFixture _ai;
+
+    public PageTests(AiStandInFixture ai)
     {
+        _ai = ai;
         Services.AddFallbackServiceProvider(MauiProgram.CreateMauiApp().Services);
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
@@ -51,5 +55,34 @@ public class PageTests : BunitContext
 
         page.FindAll(".saved-connection-card").Single(c => c.TextContent.Contains(name)).QuerySelector(".btn-danger")!.Click();
         page.WaitForAssertion(() => Assert.DoesNotContain(page.FindAll(".saved-connection-card"), c => c.TextContent.Contains(name)));
+    }
+
+    [Fact]
+    public async Task AiSettings_tests_keys_saves_activates_and_deletes()
+    {
+        var page = Render<AiSettings>();
+        var standIn = _ai.Config(AiProviderType.Anthropic);
+        page.Find("select").Change("Anthropic");
+        Assert.Contains("claude-3-haiku-20240307", page.FindAll("select")[1].TextContent);
+        page.FindAll("input")[1].Change(standIn.Endpoint);
+        page.Find(".btn-secondary").Click();
+        page.WaitForAssertion(() => Assert.Contains("✗ Failed", page.Find(".connection-status").TextContent));
+        Assert.True(page.Find(".btn-outline").HasAttribute("disabled"));
+
+        page.Find("input[type=password]").Change("any-key");
+        page.Find(".btn-secondary").Click();
+        page.WaitForAssertion(() => Assert.Contains("✓ Key accepted", page.Find(".connection-status").TextContent));
+
+        page.Find(".btn-outline").Click();
+        var card = page.WaitForElement(".saved-provider-card:not(.active)");
+        Assert.Contains(standIn.Endpoint, card.TextContent);
+        card.QuerySelector(".btn-sm:not(.btn-danger)")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("✓ Active", page.Find(".saved-provider-card.active").TextContent));
+        var active = await _ai.Settings.GetActiveAiProviderAsync();
+        Assert.Equal((AiProviderType.Anthropic, "any-key", standIn.Endpoint), (active!.ProviderType, active.ApiKey, active.Endpoint));
+
+        page.Find(".saved-provider-card.active .btn-danger").Click();
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".saved-provider-card.active")));
+        Assert.Null(await _ai.Settings.GetActiveAiProviderAsync());
     }
 }
