@@ -1,5 +1,8 @@
 // Stand-in for Microsoft.AspNetCore.Components.WebView.Maui (not served here, no Linux target):
 // the BlazorWebView view, its RootComponent entries and the AddMauiBlazorWebView registration.
+// In place of the native web view, Show serves the host page to a browser tab (BrowserWebViewManager).
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Maui.Controls;
 
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2021/maui", "Microsoft.AspNetCore.Components.WebView.Maui")]
@@ -10,6 +13,27 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
     {
         public string? HostPage { get; set; }
         public RootComponentsCollection RootComponents { get; } = new();
+
+        /// <summary>
+        /// Shows the view in a browser tab: serves the host page at <paramref name="url"/> with the
+        /// app's <paramref name="services"/>; the returned app runs until stopped.
+        /// </summary>
+        public async Task<WebApplication> ShowAsync(IServiceProvider services, string url)
+        {
+            var hostPage = Path.Combine(AppContext.BaseDirectory, HostPage!);
+            var manager = new BrowserWebViewManager(services, new Uri(url.TrimEnd('/') + "/"), hostPage);
+            foreach (var component in RootComponents)
+                await manager.Dispatcher.InvokeAsync(() => manager.AddRootComponentAsync(component.ComponentType!, component.Selector!, ParameterView.Empty));
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls(url);
+            var app = builder.Build();
+            app.UseWebSockets();
+            app.Map("/_bridge", manager.ConnectAsync);
+            app.Map("/{**path}", manager.ServeAsync);
+            await app.StartAsync();
+            manager.Navigate("/");
+            return app;
+        }
     }
 
     public class RootComponentsCollection : List<RootComponent> { }
