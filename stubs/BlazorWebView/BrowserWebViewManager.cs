@@ -30,12 +30,13 @@ internal sealed class BrowserWebViewManager(IServiceProvider services, Uri baseU
 
         """;
 
+    private readonly Uri _baseUri = baseUri;
     private Channel<string> _outbox = Channel.CreateUnbounded<string>();
 
     /// <summary>Answers a request from the tab with what the web view would load for it.</summary>
     public async Task ServeAsync(HttpContext context)
     {
-        var uri = new Uri(baseUri, context.Request.Path.Value!.TrimStart('/')).AbsoluteUri;
+        var uri = new Uri(_baseUri, context.Request.Path.Value!.TrimStart('/')).AbsoluteUri;
         if (!TryGetResponseContent(uri, !Path.HasExtension(uri), out var status, out _, out var content, out var headers))
         {
             context.Response.StatusCode = 404;
@@ -74,7 +75,7 @@ internal sealed class BrowserWebViewManager(IServiceProvider services, Uri baseU
             received.Write(buffer, 0, result.Count);
             if (!result.EndOfMessage)
                 continue;
-            MessageReceived(baseUri, Encoding.UTF8.GetString(received.ToArray()));
+            MessageReceived(_baseUri, Encoding.UTF8.GetString(received.ToArray()));
             received.SetLength(0);
         }
         outbox.Writer.Complete();
