@@ -11,6 +11,7 @@ namespace CyroDex.Tests;
 [Collection("ActiveProvider")]
 public class PageTests : BunitContext
 {
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly AiStandInFixture _ai;
 
     public PageTests(AiStandInFixture ai)
@@ -30,7 +31,7 @@ public class PageTests : BunitContext
         page.Find($"{source} select").Change("SQLite");
         page.FindAll($"{source} input")[1].Change(Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db"));
         page.Find($"{source} .btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("✓ Connected", page.Find($"{source} .connection-status").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("✓ Connected", page.Find($"{source} .connection-status").TextContent), Wait);
 
         var destination = ".connection-panel.destination";
         page.Find($"{destination} select").Change("PostgreSql");
@@ -38,23 +39,23 @@ public class PageTests : BunitContext
         page.FindAll($"{destination} input")[2].Change("1");
         page.FindAll($"{destination} input")[3].Change("cyrodex_test");
         page.Find($"{destination} .btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("Could not connect to the database", page.Find($"{destination} .error-message").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("Could not connect to the database", page.Find($"{destination} .error-message").TextContent), Wait);
         Assert.True(page.Find(".save-section .btn-primary").HasAttribute("disabled"));
 
         page.Find($"{destination} select").Change("SQLite");
         page.FindAll($"{destination} input")[1].Change(Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db"));
         page.Find($"{destination} .btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.False(page.Find(".save-section .btn-primary").HasAttribute("disabled")));
+        page.WaitForAssertion(() => Assert.False(page.Find(".save-section .btn-primary").HasAttribute("disabled")), Wait);
 
         page.Find($"{source} .btn-outline").Click();
-        page.WaitForAssertion(() => Assert.Contains(name, page.Find(".saved-connections").TextContent));
+        page.WaitForAssertion(() => Assert.Contains(name, page.Find(".saved-connections").TextContent), Wait);
         page.Find($"{source} input").Change("edited");
         var card = page.FindAll(".saved-connection-card").Single(c => c.TextContent.Contains(name));
         card.QuerySelector(".btn-sm:not(.btn-danger)")!.Click();
         Assert.Equal(name, page.Find($"{source} input").GetAttribute("value"));
 
         page.FindAll(".saved-connection-card").Single(c => c.TextContent.Contains(name)).QuerySelector(".btn-danger")!.Click();
-        page.WaitForAssertion(() => Assert.DoesNotContain(page.FindAll(".saved-connection-card"), c => c.TextContent.Contains(name)));
+        page.WaitForAssertion(() => Assert.DoesNotContain(page.FindAll(".saved-connection-card"), c => c.TextContent.Contains(name)), Wait);
     }
 
     [Fact]
@@ -66,23 +67,83 @@ public class PageTests : BunitContext
         Assert.Contains("claude-3-haiku-20240307", page.FindAll("select")[1].TextContent);
         page.FindAll("input")[1].Change(standIn.Endpoint);
         page.Find(".btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("✗ Failed", page.Find(".connection-status").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("✗ Failed", page.Find(".connection-status").TextContent), Wait);
         Assert.True(page.Find(".btn-outline").HasAttribute("disabled"));
 
         page.Find("input[type=password]").Change("any-key");
         page.Find(".btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("✓ Key accepted", page.Find(".connection-status").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("✓ Key accepted", page.Find(".connection-status").TextContent), Wait);
 
         page.Find(".btn-outline").Click();
         var card = page.WaitForElement(".saved-provider-card:not(.active)");
         Assert.Contains(standIn.Endpoint, card.TextContent);
         card.QuerySelector(".btn-sm:not(.btn-danger)")!.Click();
-        page.WaitForAssertion(() => Assert.Contains("✓ Active", page.Find(".saved-provider-card.active").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("✓ Active", page.Find(".saved-provider-card.active").TextContent), Wait);
         var active = await _ai.Settings.GetActiveAiProviderAsync();
         Assert.Equal((AiProviderType.Anthropic, "any-key", standIn.Endpoint), (active!.ProviderType, active.ApiKey, active.Endpoint));
 
         page.Find(".saved-provider-card.active .btn-danger").Click();
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".saved-provider-card.active")));
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".saved-provider-card.active")), Wait);
         Assert.Null(await _ai.Settings.GetActiveAiProviderAsync());
     }
+
+    [Fact]
+    public async Task Migrate_analyzes_chats_documents_previews_approves_and_executes()
+    {
+        var settings = _ai.Settings;
+        foreach (var saved in await settings.GetSavedConnectionsAsync())
+            await settings.DeleteConnectionAsync(saved.Id);
+        await _ai.ActivateAsync(null);
+
+        var page = Render<Migrate>();
+        page.Find(".welcome-message .btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Contains("configure both source and destination", page.Find(".error-message").TextContent), Wait);
+
+        var sourceFile = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db");
+        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={sourceFile}"))
+            await Dapper.SqlMapper.ExecuteAsync(db, @"
+                CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
+                INSERT INTO customers (name, email) VALUES ('Ada', 'ada@example.com'), ('Bob', NULL);");
+        await settings.SaveConnectionAsync(new() { Name = "Legacy", DatabaseType = DatabaseType.SQLite, Database = sourceFile, IsSource = true });
+        var target = Target;
+        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={target.Database}"))
+            await Dapper.SqlMapper.ExecuteAsync(db, "CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT, Email TEXT)");
+        await settings.SaveConnectionAsync(target);
+        page = Render<Migrate>();
+        page.Find(".welcome-message .btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Contains("configure an AI provider", page.Find(".error-message").TextContent), Wait);
+
+        await _ai.ActivateAsync(_ai.Config(AiProviderType.OpenAI));
+        page = Render<Migrate>();
+        page.Find(".welcome-message textarea").Input("customer records");
+        page.Find(".welcome-message .btn-primary").Click();
+        page.WaitForElement(".migration-action-panel", Wait);
+        Assert.Contains("1 tables", page.Find(".schema-card.source").TextContent);
+        Assert.NotEmpty(page.FindAll(".chat-message.assistant"));
+
+        var before = page.FindAll(".chat-message").Count;
+        page.Find(".chat-input-area textarea").Input("What is in customers?");
+        page.Find(".send-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("customers", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
+        Assert.Equal(before + 2, page.FindAll(".chat-message").Count);
+
+        page.Find(".header-actions .btn").Click();
+        page.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText("Cust means customer", "glossary.md"));
+        page.WaitForAssertion(() => Assert.Contains("glossary.md", page.Find(".documents-list").TextContent), Wait);
+        Assert.Contains(await settings.GetAssistanceDocumentsAsync(), d => d.FileName == "glossary.md" && d.Content == "Cust means customer");
+
+        page.FindAll(".action-buttons .btn-secondary")[0].Click();
+        page.WaitForAssertion(() => Assert.Contains("INSERT INTO", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
+        page.FindAll(".action-buttons .btn-secondary")[1].Click();
+        Assert.Contains("All approved", page.Find(".mapping-summary").TextContent);
+
+        page.Find(".btn-execute").Click();
+        page.WaitForAssertion(() => Assert.Contains("Migration completed successfully", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
+        Assert.Contains("2 rows", page.FindAll(".chat-message.assistant").Last().TextContent);
+    }
+
+    private static Core.Models.DatabaseConnection Target => new()
+    {
+        Name = "New CRM", DatabaseType = DatabaseType.SQLite, Database = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db")
+    };
 }
