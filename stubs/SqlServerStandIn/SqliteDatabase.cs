@@ -97,12 +97,14 @@ internal sealed class SqliteDatabase : IDisposable
     }
 
     /// <summary>
-    /// The T-SQL this project sends, rewritten for SQLite: catalog view names, dbo. dropped,
+    /// The T-SQL this project sends, rewritten for SQLite: SET statements dropped, catalog view names, dbo. dropped,
     /// string + as ||, (MAX) as (-1), no CLUSTERED keywords, N'' literals, TOP (n) as LIMIT n.
     /// </summary>
     private static string Translate(string sql)
     {
         const RegexOptions ic = RegexOptions.IgnoreCase;
+        // SET options (IDENTITY_INSERT among them) are dropped: SQLite takes explicit ids as they come.
+        sql = Regex.Replace(sql, @"(?<=^|;)\s*SET\s+\w+[^;\r\n]*;?", "", ic | RegexOptions.Multiline);
         sql = Regex.Replace(sql, @"\b(INFORMATION_SCHEMA|sys)\s*\.\s*(\w+)", "$1_$2", ic);
         sql = Regex.Replace(sql, @"(\[dbo\]|\bdbo)\s*\.\s*", "", ic);
         sql = Regex.Replace(sql, @"'\s*\+|\+\s*'", m => m.Value[0] == '\'' ? "' ||" : "|| '");
@@ -121,11 +123,11 @@ internal sealed class SqliteDatabase : IDisposable
         byte inner = rpc ? (byte)0xFF : (byte)0xFD, final = rpc ? (byte)0xFE : (byte)0xFD;
         try
         {
-            // SET options (IDENTITY_INSERT among them) change nothing here: SQLite takes explicit ids.
-            if (Regex.IsMatch(sql, @"^\s*SET\s", RegexOptions.IgnoreCase)) { Tds.Done(w, final, 0, 0); return; }
+            var text = Translate(sql);
+            if (text.Trim() == "") { Tds.Done(w, final, 0, 0); return; }
             if (sql.Contains("OBJECT_ID", StringComparison.OrdinalIgnoreCase)) LoadCatalog();
             using var cmd = _conn.CreateCommand();
-            cmd.CommandText = Translate(sql);
+            cmd.CommandText = text;
             foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
             using var r = cmd.ExecuteReader();
             do

@@ -596,7 +596,7 @@ GO
             return true;
 
         // Numeric types
-        var intTypes = new[] { "int", "bigint", "smallint", "tinyint" };
+        var intTypes = new[] { "int", "integer", "bigint", "smallint", "tinyint" };
         // Integer types need an exact name match, because a substring "int" would also catch names
         // such as "point" or "interval".
         if (intTypes.Any(t => source == t) && intTypes.Any(t => target == t))
