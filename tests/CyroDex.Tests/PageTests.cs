@@ -9,14 +9,16 @@ namespace CyroDex.Tests;
 /// The pages rendered with the services of MauiProgram.CreateMauiApp(), as the app joins them.
 /// </summary>
 [Collection("ActiveProvider")]
-public class PageTests : BunitContext
+public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly AiStandInFixture _ai;
+    private readonly SqlServerStandInFixture _sqlServer;
 
-    public PageTests(AiStandInFixture ai)
+    public PageTests(AiStandInFixture ai, SqlServerStandInFixture sqlServer)
     {
         _ai = ai;
+        _sqlServer = sqlServer;
         Services.AddFallbackServiceProvider(MauiProgram.CreateMauiApp().Services);
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
@@ -67,12 +69,12 @@ public class PageTests : BunitContext
         Assert.Contains("claude-3-haiku-20240307", page.FindAll("select")[1].TextContent);
         page.FindAll("input")[1].Change(standIn.Endpoint);
         page.Find(".btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("✗ Failed", page.Find(".connection-status").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.True(page.Find(".provider-form").TextContent.Contains("✗ Failed"), page.Find(".provider-form").TextContent), Wait);
         Assert.True(page.Find(".btn-outline").HasAttribute("disabled"));
 
         page.Find("input[type=password]").Change("any-key");
         page.Find(".btn-secondary").Click();
-        page.WaitForAssertion(() => Assert.Contains("✓ Key accepted", page.Find(".connection-status").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.True(page.Find(".provider-form").TextContent.Contains("✓ Key accepted"), page.Find(".provider-form").TextContent), Wait);
 
         page.Find(".btn-outline").Click();
         var card = page.WaitForElement(".saved-provider-card:not(.active)");
@@ -105,9 +107,8 @@ public class PageTests : BunitContext
                 CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
                 INSERT INTO customers (name, email) VALUES ('Ada', 'ada@example.com'), ('Bob', NULL);");
         await settings.SaveConnectionAsync(new() { Name = "Legacy", DatabaseType = DatabaseType.SQLite, Database = sourceFile, IsSource = true });
-        var target = Target;
-        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={target.Database}"))
-            await Dapper.SqlMapper.ExecuteAsync(db, "CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT, Email TEXT)");
+        var target = await _sqlServer.NewDatabaseAsync("CREATE TABLE dbo.Customers (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(100) NOT NULL, Email NVARCHAR(200))");
+        target.Name = "New CRM";
         await settings.SaveConnectionAsync(target);
         page = Render<Migrate>();
         page.Find(".welcome-message .btn-primary").Click();
@@ -117,18 +118,18 @@ public class PageTests : BunitContext
         page = Render<Migrate>();
         page.Find(".welcome-message textarea").Input("customer records");
         page.Find(".welcome-message .btn-primary").Click();
-        page.WaitForElement(".migration-action-panel", Wait);
+        page.WaitForAssertion(() => Assert.True(page.FindAll(".migration-action-panel").Count == 1 && page.FindAll(".thinking").Count == 0), Wait);
         Assert.Contains("1 tables", page.Find(".schema-card.source").TextContent);
         Assert.NotEmpty(page.FindAll(".chat-message.assistant"));
 
         var before = page.FindAll(".chat-message").Count;
         page.Find(".chat-input-area textarea").Input("What is in customers?");
         page.Find(".send-btn").Click();
-        page.WaitForAssertion(() => Assert.Contains("customers", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
-        Assert.Equal(before + 2, page.FindAll(".chat-message").Count);
+        page.WaitForAssertion(() => Assert.True(page.FindAll(".chat-message").Count == before + 2 && !page.Find(".chat-input-area textarea").HasAttribute("disabled"), page.Find(".chat-messages").TextContent), Wait);
+        Assert.Contains("customers", page.FindAll(".chat-message.assistant").Last().TextContent);
 
         page.Find(".header-actions .btn").Click();
-        page.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText("Cust means customer", "glossary.md"));
+        page.WaitForComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(Wait).UploadFiles(InputFileContent.CreateFromText("Cust means customer", "glossary.md"));
         page.WaitForAssertion(() => Assert.Contains("glossary.md", page.Find(".documents-list").TextContent), Wait);
         Assert.Contains(await settings.GetAssistanceDocumentsAsync(), d => d.FileName == "glossary.md" && d.Content == "Cust means customer");
 
@@ -140,10 +141,6 @@ public class PageTests : BunitContext
         page.Find(".btn-execute").Click();
         page.WaitForAssertion(() => Assert.Contains("Migration completed successfully", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
         Assert.Contains("2 rows", page.FindAll(".chat-message.assistant").Last().TextContent);
+        Assert.Equal(2, await new Data.Services.SqlServerConnectionService().GetTableRowCountAsync(target, "dbo.Customers"));
     }
-
-    private static Core.Models.DatabaseConnection Target => new()
-    {
-        Name = "New CRM", DatabaseType = DatabaseType.SQLite, Database = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db")
-    };
 }
