@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 missing=()
-command -v mariadbd >/dev/null || missing+=(mariadb-server)
+[ -x /usr/sbin/mariadbd ] || missing+=(mariadb-server)
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
 command -v update-ca-certificates >/dev/null || missing+=(ca-certificates)
 if [ ${#missing[@]} -gt 0 ]; then
