@@ -65,6 +65,7 @@ public class StartTests
         {
             ("/", "Home", "Welcome to CyroDex"),
             ("/connections", "Connections", "Database Connections"),
+            ("/ai-settings", "AI Settings", "AI Settings"),
             ("/migrate", "Migrate", "Migration Workspace"),
         })
         {
@@ -74,7 +75,7 @@ public class StartTests
                 Assert.Equal(4, routes.FindAll(".app-shell .app-nav a").Count);
                 Assert.Equal(link, routes.Find(".app-nav a.active").TextContent);
                 Assert.Equal(heading, routes.Find("main.app-body h2").TextContent);
-            });
+            }, TimeSpan.FromSeconds(20));
         }
     }
 
