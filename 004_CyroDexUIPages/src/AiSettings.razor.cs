@@ -81,6 +81,9 @@ public partial class AiSettings : ComponentBase
     private async Task SaveProvider()
     {
         await SettingsService.SaveAiProviderAsync(Provider);
+        Provider = NewProvider();
+        KeyStatus = null;
+        KeyError = null;
         await LoadSavedProviders();
     }
 

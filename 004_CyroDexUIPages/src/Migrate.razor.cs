@@ -141,7 +141,7 @@ public class Migrate : ComponentBase, IDisposable
             builder.OpenElement(52, "div");
             builder.AddAttribute(53, "class", "migration-context-input");
             builder.OpenElement(54, "textarea");
-            builder.AddAttribute(55, "placeholder", "Examples:&#10;• I want to migrate customer orders and their related products&#10;• Migrate all user accounts and their preferences&#10;• Move inventory data including warehouses and stock levels&#10;• Just analyze all tables (leave blank)");
+            builder.AddAttribute(55, "placeholder", "Examples:\n• I want to migrate customer orders and their related products\n• Migrate all user accounts and their preferences\n• Move inventory data including warehouses and stock levels\n• Just analyze all tables (leave blank)");
             builder.AddAttribute(56, "rows", "4");
             builder.AddAttribute(57, "value", BindConverter.FormatValue(MigrationContext));
             builder.AddAttribute(58, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => MigrationContext = value, MigrationContext));

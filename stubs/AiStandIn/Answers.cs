@@ -8,7 +8,7 @@ namespace CyroDex.Stubs.AiStandIn;
 
 public static class Answers
 {
-    private record Table(string Name, List<(string Name, string Type)> Columns);
+    private record Table(string Name, List<(string Name, string Type)> Columns, List<string> References);
 
     private static readonly HashSet<string> StopWords = ["the", "and", "for", "with", "from", "all", "into", "their", "them", "our", "want", "data", "migrate", "move", "about", "what", "which", "tell", "are", "how"];
 
@@ -25,12 +25,13 @@ public static class Answers
 
     /// <summary>
     /// Pairs tables, and their columns, whose names match once case, underscores, schema and a
-    /// trailing plural "s" are set aside; High when the names are equal, Medium otherwise.
+    /// trailing plural "s" are set aside; High when the names are equal, Medium otherwise. Each pair
+    /// comes after the pairs whose tables its tables' foreign keys reference; else in prompt order.
     /// </summary>
     private static string Mappings(string prompt)
     {
         var (source, target) = Schemas(prompt);
-        var mappings = new JsonArray();
+        var pairs = new List<(Table Source, Table Target, JsonObject Mapping)>();
         var used = new HashSet<Table>();
         foreach (var s in source)
         {
@@ -43,11 +44,22 @@ public static class Answers
                     ["sourceColumn"] = p.c.Name, ["targetColumn"] = p.m.Name, ["confidence"] = Confidence(p.c.Name, p.m.Name),
                     ["reasoning"] = Reason(p.c.Name, p.m.Name), ["transform"] = null, ["defaultValue"] = null
                 });
-            mappings.Add(new JsonObject
+            pairs.Add((s, t, new JsonObject
             {
                 ["sourceTable"] = s.Name, ["targetTable"] = t.Name, ["confidence"] = Confidence(Bare(s.Name), Bare(t.Name)),
-                ["reasoning"] = Reason(Bare(s.Name), Bare(t.Name)), ["executionOrder"] = mappings.Count + 1, ["columns"] = new JsonArray(columns.ToArray())
-            });
+                ["reasoning"] = Reason(Bare(s.Name), Bare(t.Name)), ["columns"] = new JsonArray(columns.ToArray())
+            }));
+        }
+        bool Refers(Table from, Table to) => from != to && from.References.Any(r => Bare(r).Equals(Bare(to.Name), StringComparison.OrdinalIgnoreCase));
+        var mappings = new JsonArray();
+        while (pairs.Count > 0)
+        {
+            // A cycle of references leaves no free pair: the first in prompt order goes next.
+            var next = pairs.FirstOrDefault(p => !pairs.Any(q => Refers(p.Source, q.Source) || Refers(p.Target, q.Target)));
+            if (next.Mapping == null) next = pairs[0];
+            pairs.Remove(next);
+            next.Mapping["executionOrder"] = mappings.Count + 1;
+            mappings.Add(next.Mapping);
         }
         return new JsonObject
         {
@@ -164,7 +176,8 @@ public static class Answers
 
     /// <summary>
     /// Reads the source and target tables from either schema form: the full one ("Table: name (n rows)",
-    /// "    - Column: type ...") or SchemaSummarizer's ("[name] (n rows)", "  - Column: type ...").
+    /// "    - Column: type ...", "    - column → table.column") or SchemaSummarizer's ("[name] (n rows)",
+    /// "  - Column: type ...", "  FK: column->table, ...").
     /// </summary>
     private static (List<Table> Source, List<Table> Target) Schemas(string text)
     {
@@ -174,9 +187,14 @@ public static class Answers
         {
             if (line.StartsWith("===")) side = line.Contains("SOURCE DATABASE") ? source : line.Contains("TARGET DATABASE") ? target : null;
             else if (side == null) continue;
-            else if (line.StartsWith("Table: ")) side.Add(new(line[7..].Split(" (")[0], []));
-            else if (line.StartsWith('[') && !line.StartsWith("[...") && line.Contains(']')) side.Add(new(line[1..line.IndexOf(']')], []));
-            else if (line.StartsWith("- ") && line.IndexOf(": ") is > 2 and var i && side.Count > 0)
+            else if (line.StartsWith("Table: ")) side.Add(new(line[7..].Split(" (")[0], [], []));
+            else if (line.StartsWith('[') && !line.StartsWith("[...") && line.Contains(']')) side.Add(new(line[1..line.IndexOf(']')], [], []));
+            else if (side.Count == 0) continue;
+            else if (line.StartsWith("- ") && line.Contains(" → "))
+                side[^1].References.Add(line[(line.IndexOf(" → ") + 3)..line.LastIndexOf('.')]);
+            else if (line.StartsWith("FK: "))
+                side[^1].References.AddRange(line[4..].Split(", ").Select(r => r[(r.IndexOf("->") + 2)..]));
+            else if (line.StartsWith("- ") && line.IndexOf(": ") is > 2 and var i)
                 side[^1].Columns.Add((line[2..i], line[(i + 2)..].Split(' ')[0]));
         }
         return (source, target);

@@ -117,6 +117,11 @@ public static class StandIn
     private static async Task AnthropicMessages(HttpContext c)
     {
         var (body, reply) = await ReadAsync(c);
+        if ((string?)body["messages"]!.AsArray().FirstOrDefault()?["role"] != "user")
+        {
+            await Json(c, new { type = "error", error = new { type = "invalid_request_error", message = "messages: first message must use the \"user\" role" } }, 400);
+            return;
+        }
         var (id, model) = ("msg_" + Guid.NewGuid().ToString("N")[..24], (string?)body["model"]);
         if ((bool?)body["stream"] != true)
         {

@@ -51,7 +51,8 @@ public class ChatOrchestratorServiceTests(AiStandInFixture standIn)
     [Fact]
     public async Task Sent_and_streamed_messages_are_recorded_and_raised()
     {
-        var chat = await StartedAsync(AiProviderType.AzureOpenAI);
+        // Anthropic wants the user's message first; the history begins with the assistant's welcome.
+        var chat = await StartedAsync(AiProviderType.Anthropic);
 
         var reply = await chat.SendUserMessageAsync("What about order_items?");
         Assert.Contains("dbo.order_items in the source", reply.Content);

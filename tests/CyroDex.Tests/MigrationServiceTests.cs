@@ -51,9 +51,12 @@ public class MigrationServiceTests(SqlServerStandInFixture fixture) : IClassFixt
     }
 
     [Fact]
-    public async Task Execute_copies_rows_with_nulls_and_converted_types()
+    public async Task Execute_copies_rows_with_nulls_and_converted_types_to_a_port_left_empty()
     {
         var (source, target, plan) = await SetupAsync();
+        using var onDefaultPort = new CyroDex.Stubs.SqlServer.SqlServerStandIn(1433, fixture.DataFolder);
+        onDefaultPort.Start();
+        target.Port = 0;
         var operations = new List<string?>();
 
         var progress = await _service.ExecuteMigrationAsync(plan, source, target, new Recorder(p => operations.Add(p.CurrentOperation)));

@@ -63,6 +63,8 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
     [Fact]
     public async Task AiSettings_tests_keys_saves_activates_and_deletes()
     {
+        foreach (var saved in await _ai.Settings.GetAiProvidersAsync())
+            await _ai.Settings.DeleteAiProviderAsync(saved.Id);
         var page = Render<AiSettings>();
         var standIn = _ai.Config(AiProviderType.Anthropic);
         page.Find("select").Change("Anthropic");
@@ -79,6 +81,12 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         page.Find(".btn-outline").Click();
         var card = page.WaitForElement(".saved-provider-card:not(.active)");
         Assert.Contains(standIn.Endpoint, card.TextContent);
+        Assert.Equal(("OpenAI", ""), (page.Find("select").GetAttribute("value"), page.Find("input[type=password]").GetAttribute("value") ?? ""));
+        Assert.DoesNotContain("Key accepted", page.Find(".provider-form").TextContent);
+        page.Find("select").Change("Ollama");
+        page.Find(".btn-outline").Click();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".saved-provider-card").Count), Wait);
+        card = page.FindAll(".saved-provider-card").Single(c => c.TextContent.Contains("Anthropic"));
         card.QuerySelector(".btn-sm:not(.btn-danger)")!.Click();
         page.WaitForAssertion(() => Assert.Contains("✓ Active", page.Find(".saved-provider-card.active").TextContent), Wait);
         var active = await _ai.Settings.GetActiveAiProviderAsync();

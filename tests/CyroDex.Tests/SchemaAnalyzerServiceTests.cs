@@ -17,17 +17,21 @@ public class SchemaAnalyzerServiceTests(AiStandInFixture standIn)
     }
 
     [Fact]
-    public async Task Suggests_mappings_and_finds_type_issues_from_the_providers_replies()
+    public async Task Suggests_mappings_referenced_tables_first_and_finds_type_issues_from_the_providers_replies()
     {
-        var mappings = await SuggestAsync(AiProviderType.Anthropic);
+        // order_items, listed before Customers, references it (by its name without the schema, as SQLite gives it).
+        var source = TestSchemas.Source;
+        source.Tables.Reverse();
+        source.Tables[1].ForeignKeys.Add(new() { ColumnName = "Id", ReferencedTable = "Customers", ReferencedColumn = "Id" });
+        await standIn.ActivateAsync(standIn.Config(AiProviderType.OpenAI));
+        var mappings = await _analyzer.GenerateMappingSuggestionsAsync(source, TestSchemas.Target);
 
         Assert.Equal(["dbo.Customers>sales.Customers High 1", "dbo.order_items>sales.OrderItems Medium 2"],
             mappings.Select(m => $"{m.SourceTable}>{m.TargetTable} {m.Confidence} {m.ExecutionOrder}"));
-        // Anthropic's model id is not in TokenEstimator's list, so the prompt carries the summarized schemas.
         Assert.Equal(["Email>Email High", "FirstName>first_name Medium", "Id>Id High"],
             mappings[0].ColumnMappings.Select(c => $"{c.SourceColumn}>{c.TargetColumn} {c.Confidence}").Order());
 
-        var issues = await _analyzer.AnalyzePotentialIssuesAsync(TestSchemas.Source, TestSchemas.Target, mappings);
+        var issues = await _analyzer.AnalyzePotentialIssuesAsync(source, TestSchemas.Target, mappings);
         Assert.Equal(["sales.Customers.Email Warning", "sales.OrderItems.Id Warning"], issues.Select(i => $"{i.AffectedTable}.{i.AffectedColumn} {i.Severity}"));
     }
 

@@ -18,11 +18,13 @@ public sealed class SqlServerStandInFixture : IDisposable
 
     public SqlServerStandInFixture()
     {
-        _server = new SqlServerStandIn(Port, Path.Combine(Path.GetTempPath(), "cyrodex-sqlserver-" + Guid.NewGuid().ToString("N")));
+        _server = new SqlServerStandIn(Port, DataFolder);
         _server.Start();
     }
 
     public int Port { get; } = FreePort();
+
+    public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "cyrodex-sqlserver-" + Guid.NewGuid().ToString("N"));
 
     public static int FreePort()
     {

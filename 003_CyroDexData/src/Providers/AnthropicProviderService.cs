@@ -8,7 +8,7 @@ namespace CyroDex.Data.Providers;
 
 /// <summary>
 /// Anthropic's Messages API. System messages go into the top-level system field, the rest into
-/// messages.
+/// messages from the first user message on, as the API refuses a list that starts otherwise.
 /// </summary>
 public class AnthropicProviderService : IAiProviderService
 {
@@ -56,7 +56,7 @@ public class AnthropicProviderService : IAiProviderService
             model = config.ModelId,
             max_tokens = MaxTokens,
             system = system.Length > 0 ? system : null,
-            messages = messages.Where(m => m.Role != ChatRole.System).Select(m => new { role = ProviderHttp.Role(m.Role), content = m.Content }),
+            messages = messages.Where(m => m.Role != ChatRole.System).SkipWhile(m => m.Role != ChatRole.User).Select(m => new { role = ProviderHttp.Role(m.Role), content = m.Content }),
             stream
         }));
     }

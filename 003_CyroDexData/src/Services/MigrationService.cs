@@ -738,13 +738,15 @@ GO
 
     private static string BuildConnectionString(DatabaseConnection connection)
     {
+        // A port left empty (0) is the type's default, as the connection services read it.
+        var port = connection.Port == 0 ? connection.DefaultPort : connection.Port;
         return connection.DatabaseType switch
         {
             DatabaseType.SqlServer => connection.UseIntegratedSecurity
-                ? $"Server={connection.Server},{connection.Port};Database={connection.Database};Integrated Security=true"
-                : $"Server={connection.Server},{connection.Port};Database={connection.Database};User Id={connection.Username};Password={connection.Password}",
-            DatabaseType.MySql => $"Server={connection.Server};Port={connection.Port};Database={connection.Database};User={connection.Username};Password={connection.Password}",
-            DatabaseType.PostgreSql => $"Host={connection.Server};Port={connection.Port};Database={connection.Database};Username={connection.Username};Password={connection.Password}",
+                ? $"Server={connection.Server},{port};Database={connection.Database};Integrated Security=true"
+                : $"Server={connection.Server},{port};Database={connection.Database};User Id={connection.Username};Password={connection.Password}",
+            DatabaseType.MySql => $"Server={connection.Server};Port={port};Database={connection.Database};User={connection.Username};Password={connection.Password}",
+            DatabaseType.PostgreSql => $"Host={connection.Server};Port={port};Database={connection.Database};Username={connection.Username};Password={connection.Password}",
             DatabaseType.SQLite => $"Data Source={connection.Database}",
             _ => throw new NotSupportedException()
         };
