@@ -131,7 +131,8 @@ public class Migrate : ComponentBase, IDisposable
         builder.AddAttribute(46, "class", "chat-messages");
         // This captures the DOM element each time the component renders.
         builder.AddElementReferenceCapture(47, value => chatContainer = value);
-        if (!Messages.Any())
+        // A failed analysis keeps the welcome section, so its error and the Analyze button stay for a retry.
+        if (!Messages.Any() || !string.IsNullOrEmpty(ErrorMessage))
         {
             builder.OpenElement(48, "div");
             builder.AddAttribute(49, "class", "welcome-message");
@@ -869,9 +870,8 @@ Which tables from each database are relevant to this migration? Remember to matc
 
     private async Task HandleFileUpload(InputFileChangeEventArgs e)
     {
-        // GetMultipleFiles throws if more than 10 files are selected, and nothing in this loop
-        // catches that.
-        foreach (var file in e.GetMultipleFiles(10))
+        // GetMultipleFiles throws if more files are selected than it is allowed, so it allows them all.
+        foreach (var file in e.GetMultipleFiles(e.FileCount))
         {
             var doc = new AssistanceDocument
             {
@@ -881,15 +881,14 @@ Which tables from each database are relevant to this migration? Remember to matc
                 DocumentType = SelectedDocumentType
             };
 
-            // Read file content
-            if (file.Size < 5 * 1024 * 1024) // 5MB limit
+            // Read file content; PDF, Word and Excel files are binary, not text, and keep none
+            if (file.Size < 5 * 1024 * 1024 && doc.FileType.ToLowerInvariant() is ".txt" or ".md" or ".csv") // 5MB limit
             {
                 // The read limit matches the size guard. OpenReadStream throws when a file exceeds
                 // its maxAllowedSize, and the guard keeps that from happening.
                 using var stream = file.OpenReadStream(5 * 1024 * 1024);
                 using var reader = new StreamReader(stream);
-                // The content is read as text with StreamReader's default encoding, whatever the
-                // file type.
+                // The content is read as text with StreamReader's default encoding.
                 doc.Content = await reader.ReadToEndAsync();
             }
 
@@ -1113,10 +1112,9 @@ Which tables from each database are relevant to this migration? Remember to matc
 
     private void CancelMigration()
     {
-        // The overlay is hidden at once, without waiting for the migration task to observe the
-        // token.
+        // The overlay stays until the migration task observes the token and its finally hides it,
+        // so Execute cannot start a second run alongside the cancelled one.
         _migrationCts?.Cancel();
-        MigrationInProgress = false;
     }
 
     /// <summary>

@@ -26,6 +26,7 @@ public class CoreRulesTests
         Assert.EndsWith("\n\n[... truncated for token limit ...]", truncated);
         Assert.True(truncated.Length < 2000);
         Assert.Same(text, TokenEstimator.TruncateToTokenLimit(text, 5000));
+        Assert.Equal("\n\n[... truncated for token limit ...]", TokenEstimator.TruncateToTokenLimit(text, -808));
     }
 
     [Fact]

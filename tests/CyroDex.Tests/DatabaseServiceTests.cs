@@ -30,6 +30,18 @@ public class DatabaseServiceTests
         var suffix = Guid.NewGuid().ToString("N")[..8];
         await CreateTablesAsync(connection, "SERIAL PRIMARY KEY", suffix, "");
         await AssertServiceReadsAsync(connection, "customers" + suffix, "orders" + suffix);
+
+        await using (var db = new Npgsql.NpgsqlConnection(_factory.GetService(connection).BuildConnectionString(connection)))
+            await db.ExecuteAsync($@"
+                CREATE TABLE regions{suffix} (country CHAR(2), code INT, name TEXT, PRIMARY KEY (country, code));
+                CREATE INDEX ix_name_code{suffix} ON regions{suffix} (name, code);
+                CREATE TABLE stores{suffix} (id INT, country CHAR(2), code INT, FOREIGN KEY (country, code) REFERENCES regions{suffix} (country, code));");
+        var schema = await _factory.GetService(connection).GetSchemaAsync(connection);
+        var index = Assert.Single(schema.Tables.Single(t => t.TableName == "regions" + suffix).Indexes);
+        Assert.Equal(["name", "code"], index.Columns);
+        Assert.False(index.IsClustered);
+        Assert.False(Assert.Single(schema.Tables.Single(t => t.TableName == "customers" + suffix).Indexes).IsClustered);
+        Assert.Equal([("country", "country"), ("code", "code")], schema.Tables.Single(t => t.TableName == "stores" + suffix).ForeignKeys.Select(k => (k.ColumnName, k.ReferencedColumn)));
     }
 
     [Fact]
@@ -48,12 +60,14 @@ public class DatabaseServiceTests
     public async Task TestConnection_fails_on_a_wrong_server_or_path(DatabaseType type)
     {
         var connection = type == DatabaseType.SQLite
-            ? new DatabaseConnection { DatabaseType = type, Database = "/nonexistent-folder/x.db" }
+            ? new DatabaseConnection { DatabaseType = type, Database = Path.Combine(TestEnvironment.DataHome, $"missing-{Guid.NewGuid():N}.db") }
             : Server(type, 1);
         var service = _factory.GetService(connection);
         Assert.False(await service.TestConnectionAsync(connection));
         if (type != DatabaseType.SQLite)
             Assert.True(await service.TestConnectionAsync(Server(type, 0)));
+        else
+            Assert.False(File.Exists(connection.Database));
     }
 
     private static DatabaseConnection Server(DatabaseType type, int port) => new()
@@ -67,7 +81,7 @@ public class DatabaseServiceTests
         {
             DatabaseType.PostgreSql => new Npgsql.NpgsqlConnection(_factory.GetService(connection).BuildConnectionString(connection)),
             DatabaseType.MySql => new MySqlConnector.MySqlConnection(_factory.GetService(connection).BuildConnectionString(connection)),
-            _ => new Microsoft.Data.Sqlite.SqliteConnection(_factory.GetService(connection).BuildConnectionString(connection))
+            _ => new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={connection.Database}")
         };
         await db.ExecuteAsync($@"
             CREATE TABLE customers{suffix} (id {identity}, name VARCHAR(100) NOT NULL, email VARCHAR(200)){engine};

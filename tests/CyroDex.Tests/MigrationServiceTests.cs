@@ -86,6 +86,46 @@ public class MigrationServiceTests(SqlServerStandInFixture fixture) : IClassFixt
     }
 
     [Fact]
+    public async Task Execute_fails_the_plan_on_an_unreachable_source_or_a_table_it_cannot_copy()
+    {
+        var (source, target, plan) = await SetupAsync();
+        plan.TableMappings.Add(Map("Invoices", "Id"));
+
+        var progress = await _service.ExecuteMigrationAsync(plan, source, target);
+
+        Assert.Equal(MigrationStatus.Failed, plan.Status);
+        Assert.Equal(["Error migrating main.Invoices: No valid column mappings found after validation"], progress.Errors);
+
+        source.Database = Path.Combine(Path.GetTempPath(), $"cyrodex-missing-{Guid.NewGuid():N}.db");
+        plan.CompletedAt = null;
+        progress = await _service.ExecuteMigrationAsync(plan, source, target);
+        Assert.Equal(MigrationStatus.Failed, plan.Status);
+        Assert.NotNull(plan.CompletedAt);
+        Assert.StartsWith("Migration failed: ", Assert.Single(progress.Errors));
+    }
+
+    [Theory]
+    [InlineData(DatabaseType.PostgreSql, 5432, "public")]
+    [InlineData(DatabaseType.MySql, 3306, "cyrodex_test")]
+    public async Task Execute_reads_a_MySql_or_PostgreSql_source(DatabaseType type, int port, string schema)
+    {
+        var source = new DatabaseConnection { DatabaseType = type, Server = "localhost", Port = port, Database = "cyrodex_test", Username = "cyrodex", Password = "cyrodex" };
+        var table = "people" + Guid.NewGuid().ToString("N")[..8];
+        var connectionString = new DatabaseConnectionFactory(null!).GetService(source).BuildConnectionString(source);
+        await using (System.Data.Common.DbConnection conn = type == DatabaseType.MySql ? new MySqlConnector.MySqlConnection(connectionString) : new Npgsql.NpgsqlConnection(connectionString))
+            await conn.ExecuteAsync($"CREATE TABLE {table} (id INT PRIMARY KEY, name VARCHAR(100)); INSERT INTO {table} VALUES (1, 'Ann');");
+        var target = await fixture.NewDatabaseAsync("CREATE TABLE dbo.People (Id INT PRIMARY KEY, Name NVARCHAR(100))");
+        var mapping = new TableMapping { SourceTable = $"{schema}.{table}", TargetTable = "dbo.People", ColumnMappings = [new() { SourceColumn = "id", TargetColumn = "Id" }, new() { SourceColumn = "name", TargetColumn = "Name" }] };
+        var plan = await _service.CreateMigrationPlanAsync(source, target, [mapping]);
+
+        var progress = await _service.ExecuteMigrationAsync(plan, source, target);
+
+        Assert.Empty(progress.Errors);
+        var row = Assert.Single(await new SqlServerConnectionService().GetSampleDataAsync(target, "dbo.People"));
+        Assert.Equal<object?>([1, "Ann"], row.Values);
+    }
+
+    [Fact]
     public async Task Validate_fails_when_the_target_cannot_be_reached()
     {
         var (source, target, plan) = await SetupAsync();

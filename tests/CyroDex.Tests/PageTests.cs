@@ -31,7 +31,9 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         var source = ".connection-panel.source";
         page.Find($"{source} input").Change(name);
         page.Find($"{source} select").Change("SQLite");
-        page.FindAll($"{source} input")[1].Change(Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db"));
+        var sourceFile = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db");
+        File.WriteAllBytes(sourceFile, []);
+        page.FindAll($"{source} input")[1].Change(sourceFile);
         page.Find($"{source} .btn-secondary").Click();
         page.WaitForAssertion(() => Assert.Contains("✓ Connected", page.Find($"{source} .connection-status").TextContent), Wait);
 
@@ -45,7 +47,9 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         Assert.True(page.Find(".save-section .btn-primary").HasAttribute("disabled"));
 
         page.Find($"{destination} select").Change("SQLite");
-        page.FindAll($"{destination} input")[1].Change(Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db"));
+        var destinationFile = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db");
+        File.WriteAllBytes(destinationFile, []);
+        page.FindAll($"{destination} input")[1].Change(destinationFile);
         page.Find($"{destination} .btn-secondary").Click();
         page.WaitForAssertion(() => Assert.False(page.Find(".save-section .btn-primary").HasAttribute("disabled")), Wait);
 
@@ -110,10 +114,6 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         page.WaitForAssertion(() => Assert.Contains("configure both source and destination", page.Find(".error-message").TextContent), Wait);
 
         var sourceFile = Path.Combine(TestEnvironment.DataHome, $"{Guid.NewGuid():N}.db");
-        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={sourceFile}"))
-            await Dapper.SqlMapper.ExecuteAsync(db, @"
-                CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
-                INSERT INTO customers (name, email) VALUES ('Ada', 'ada@example.com'), ('Bob', NULL);");
         await settings.SaveConnectionAsync(new() { Name = "Legacy", DatabaseType = DatabaseType.SQLite, Database = sourceFile, IsSource = true });
         var target = await _sqlServer.NewDatabaseAsync("CREATE TABLE dbo.Customers (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(100) NOT NULL, Email NVARCHAR(200))");
         target.Name = "New CRM";
@@ -124,6 +124,12 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
 
         await _ai.ActivateAsync(_ai.Config(AiProviderType.OpenAI));
         page = Render<Migrate>();
+        page.Find(".welcome-message .btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Contains("Error analyzing schemas", page.Find(".welcome-message .error-message").TextContent), Wait);
+        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={sourceFile}"))
+            await Dapper.SqlMapper.ExecuteAsync(db, @"
+                CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, email TEXT);
+                INSERT INTO customers (name, email) VALUES ('Ada', 'ada@example.com'), ('Bob', NULL);");
         page.Find(".welcome-message textarea").Input("customer records");
         page.Find(".welcome-message .btn-primary").Click();
         page.WaitForAssertion(() => Assert.True(page.FindAll(".migration-action-panel").Count == 1 && page.FindAll(".thinking").Count == 0), Wait);
@@ -137,9 +143,11 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         Assert.Contains("customers", page.FindAll(".chat-message.assistant").Last().TextContent);
 
         page.Find(".header-actions .btn").Click();
-        page.WaitForComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(Wait).UploadFiles(InputFileContent.CreateFromText("Cust means customer", "glossary.md"));
-        page.WaitForAssertion(() => Assert.Contains("glossary.md", page.Find(".documents-list").TextContent), Wait);
-        Assert.Contains(await settings.GetAssistanceDocumentsAsync(), d => d.FileName == "glossary.md" && d.Content == "Cust means customer");
+        page.WaitForComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(Wait).UploadFiles([.. Enumerable.Range(0, 10).Select(i => InputFileContent.CreateFromText("Cust means customer", $"glossary{i}.md")), InputFileContent.CreateFromBinary([0x25, 0x50, 0x44, 0x46, 0x00, 0xFF], "spec.pdf")]);
+        page.WaitForAssertion(() => Assert.Contains("spec.pdf", page.Find(".documents-list").TextContent), Wait);
+        var documents = await settings.GetAssistanceDocumentsAsync();
+        Assert.Contains(documents, d => d.FileName == "glossary9.md" && d.Content == "Cust means customer");
+        Assert.Contains(documents, d => d.FileName == "spec.pdf" && d.Content == "");
 
         page.FindAll(".action-buttons .btn-secondary")[0].Click();
         page.WaitForAssertion(() => Assert.Contains("INSERT INTO", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
@@ -150,5 +158,20 @@ public class PageTests : BunitContext, IClassFixture<SqlServerStandInFixture>
         page.WaitForAssertion(() => Assert.Contains("Migration completed successfully", page.FindAll(".chat-message.assistant").Last().TextContent), Wait);
         Assert.Contains("2 rows", page.FindAll(".chat-message.assistant").Last().TextContent);
         Assert.Equal(2, await new Data.Services.SqlServerConnectionService().GetTableRowCountAsync(target, "dbo.Customers"));
+
+        // A second run waits on the destination's file, held for writing, while Cancel is clicked:
+        // Execute stays off until that run has ended.
+        await using (var hold = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(_sqlServer.DataFolder, target.Database + ".db")};Pooling=False"))
+        {
+            hold.Open();
+            using var write = hold.BeginTransaction();
+            page.Find(".btn-execute").Click();
+            var cancel = page.WaitForElement(".migration-progress-overlay .btn", Wait);
+            await Task.Delay(500); // the run reaches its insert, which waits on the held file
+            await cancel.ClickAsync(new());
+            Assert.True(page.Find(".btn-execute").HasAttribute("disabled"));
+        }
+        page.WaitForAssertion(() => Assert.False(page.Find(".btn-execute").HasAttribute("disabled")), Wait);
+        Assert.Empty(page.FindAll(".migration-progress-overlay"));
     }
 }

@@ -81,8 +81,8 @@ public static class TokenEstimator
         var estimated = EstimateTokens(text);
         if (estimated <= maxTokens) return text;
         
-        // Calculate approximate character limit
-        var charLimit = (int)(maxTokens * CharsPerToken) - 50; // Leave room for truncation message
+        // Calculate approximate character limit; a budget of about twelve tokens or less keeps none
+        var charLimit = Math.Max(0, (int)(maxTokens * CharsPerToken) - 50); // Leave room for truncation message
         
         if (text.Length <= charLimit) return text;
         

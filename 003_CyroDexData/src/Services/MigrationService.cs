@@ -110,15 +110,15 @@ GO
         var sourceService = _connectionFactory.GetService(source);
         var targetService = _connectionFactory.GetService(target);
 
-        // Get source schema for row counts
-        var sourceSchema = await sourceService.GetSchemaAsync(source);
-
-        // Calculate total rows
-        migrationProgress.TotalRows = plan.TableMappings.Sum(m =>
-            sourceSchema.Tables.FirstOrDefault(t => t.FullName == m.SourceTable)?.RowCount ?? 0);
-
         try
         {
+            // Get source schema for row counts
+            var sourceSchema = await sourceService.GetSchemaAsync(source);
+
+            // Calculate total rows
+            migrationProgress.TotalRows = plan.TableMappings.Sum(m =>
+                sourceSchema.Tables.FirstOrDefault(t => t.FullName == m.SourceTable)?.RowCount ?? 0);
+
             foreach (var mapping in plan.TableMappings.OrderBy(m => m.ExecutionOrder))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -246,6 +246,7 @@ GO
     public async Task RollbackMigrationAsync(MigrationPlan plan, DatabaseConnection target)
     {
         // Rollback by deleting rows in reverse execution order
+        var failed = false;
         foreach (var mapping in plan.TableMappings.OrderByDescending(m => m.ExecutionOrder))
         {
             try
@@ -257,11 +258,12 @@ GO
             }
             catch (Exception ex)
             {
-                // A failure is logged only as Info and the remaining tables are still processed;
-                // the plan is marked RolledBack even if some deletes failed.
+                // A failure is logged as an Error and the remaining tables are still processed;
+                // the plan is marked Failed rather than RolledBack if any delete failed.
+                failed = true;
                 plan.Issues.Add(new MigrationIssue
                 {
-                    Severity = MigrationIssueSeverity.Info,
+                    Severity = MigrationIssueSeverity.Error,
                     Category = "Rollback",
                     AffectedTable = mapping.TargetTable,
                     Description = $"Rollback failed for table {mapping.TargetTable}: {ex.Message}"
@@ -269,7 +271,7 @@ GO
             }
         }
 
-        plan.Status = MigrationStatus.RolledBack;
+        plan.Status = failed ? MigrationStatus.Failed : MigrationStatus.RolledBack;
     }
 
     private async Task<TableMigrationResult> MigrateTableAsync(
@@ -316,16 +318,17 @@ GO
                 result);
 
             // When every column is filtered out, the table is skipped before any connection work
-            // on identity insert, and it counts as a failed table rather than a thrown error.
+            // on identity insert, and it counts as a failed table whose error fails the plan.
             if (!validColumnMappings.Any())
             {
                 result.Success = false;
                 result.Errors.Add("No valid column mappings found after validation");
+                progress.Errors.Add($"Error migrating {mapping.SourceTable}: No valid column mappings found after validation");
                 return result;
             }
 
             // Build SELECT query using valid columns only
-            var sourceColumns = validColumnMappings.Select(cm => $"[{cm.SourceColumn}]");
+            var sourceColumns = validColumnMappings.Select(cm => QuoteIdentifier(sourceConn, cm.SourceColumn));
             var selectQuery = $"SELECT {string.Join(", ", sourceColumns)} FROM {mapping.SourceTable}";
 
             // Check if target table has identity columns that need to be handled
@@ -446,7 +449,7 @@ GO
 
         var insertQuery = $@"
             INSERT INTO {targetTable}
-            ({string.Join(", ", targetColumns.Select(c => $"[{c}]"))})
+            ({string.Join(", ", targetColumns.Select(c => QuoteIdentifier(targetConn, c)))})
             VALUES ({string.Join(", ", paramNames)})";
 
         foreach (var row in batch)
@@ -488,6 +491,14 @@ GO
             await targetConn.ExecuteAsync(insertQuery, parameters);
         }
     }
+
+    private static string QuoteIdentifier(DbConnection connection, string name) => connection switch
+    {
+        // Brackets are SQL Server's and SQLite's; MySQL quotes with backticks, PostgreSQL with double quotes.
+        MySqlConnector.MySqlConnection => $"`{name}`",
+        Npgsql.NpgsqlConnection => $"\"{name}\"",
+        _ => $"[{name}]"
+    };
 
     private async Task<List<TargetColumnInfo>> GetTargetTableSchemaAsync(DbConnection connection, string tableName)
     {
@@ -646,7 +657,7 @@ GO
                     return strVal == "1" || strVal.Equals("true", StringComparison.OrdinalIgnoreCase);
                 
                 // Convert.ToBoolean throws on strings other than "true"/"false", but strings are
-                // handled above; other types that fail drop to the catch and become null.
+                // handled above; other types that fail drop to the catch and fail the table.
                 return Convert.ToBoolean(value);
             }
             else if (targetType.Contains("datetime") || targetType == "date")
@@ -654,6 +665,9 @@ GO
                 // Ensure datetime values are proper DateTime objects
                 if (value is DateTime dt)
                     return dt;
+                // DateTimeOffset is not IConvertible, so Convert.ToDateTime would throw on it
+                if (value is DateTimeOffset)
+                    return value;
                 
                 return Convert.ToDateTime(value);
             }
@@ -681,10 +695,10 @@ GO
             // For strings and other types, return as-is
             return value;
         }
-        catch
+        catch (Exception ex)
         {
-            // If conversion fails, fall back to null
-            return null;
+            // A value that cannot be converted fails the table instead of going in as null or a default
+            throw new InvalidCastException($"Cannot convert value '{value}' to {targetCol.DataType}", ex);
         }
     }
 
@@ -731,8 +745,17 @@ GO
             _ => throw new NotSupportedException($"Database type {connection.DatabaseType} not supported")
         };
 
-        // The connection is returned already open, and the caller owns it and has to dispose it.
-        await conn.OpenAsync();
+        // The connection is returned already open, and the caller owns it and has to dispose it;
+        // one that fails to open is disposed here.
+        try
+        {
+            await conn.OpenAsync();
+        }
+        catch
+        {
+            await conn.DisposeAsync();
+            throw;
+        }
         return conn;
     }
 

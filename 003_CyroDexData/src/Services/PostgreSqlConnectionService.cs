@@ -170,9 +170,8 @@ public class PostgreSqlConnectionService : IDatabaseConnectionService
 
     private async Task<IEnumerable<ForeignKeySchema>> GetForeignKeysAsync(IDbConnection conn, string schemaName, string tableName)
     {
-        // A composite foreign key joined through constraint_column_usage can yield every local
-        // column paired with every referenced column, so it may give more rows than it has
-        // columns.
+        // Each local column is paired with the referenced key's column at the same position, so a
+        // composite foreign key gives one row per column.
         return await conn.QueryAsync<ForeignKeySchema>(@"
             SELECT
                 tc.constraint_name AS ConstraintName,
@@ -184,10 +183,11 @@ public class PostgreSqlConnectionService : IDatabaseConnectionService
             FROM information_schema.table_constraints tc
             JOIN information_schema.key_column_usage kcu
                 ON tc.constraint_name = kcu.constraint_name AND tc.table_schema = kcu.table_schema
-            JOIN information_schema.constraint_column_usage ccu
-                ON tc.constraint_name = ccu.constraint_name AND tc.table_schema = ccu.table_schema
             JOIN information_schema.referential_constraints rc
                 ON tc.constraint_name = rc.constraint_name AND tc.table_schema = rc.constraint_schema
+            JOIN information_schema.key_column_usage ccu
+                ON rc.unique_constraint_name = ccu.constraint_name AND rc.unique_constraint_schema = ccu.constraint_schema
+                AND ccu.ordinal_position = kcu.position_in_unique_constraint
             WHERE tc.constraint_type = 'FOREIGN KEY'
                 AND tc.table_schema = @SchemaName AND tc.table_name = @TableName",
             new { SchemaName = schemaName, TableName = tableName });
@@ -200,18 +200,17 @@ public class PostgreSqlConnectionService : IDatabaseConnectionService
                 i.relname AS IndexName,
                 a.attname AS ColumnName,
                 ix.indisunique AS IsUnique,
-                am.amname = 'btree' AS IsClustered
+                ix.indisclustered AS IsClustered
             FROM pg_class t
             JOIN pg_index ix ON t.oid = ix.indrelid
             JOIN pg_class i ON i.oid = ix.indexrelid
             JOIN pg_namespace n ON n.oid = t.relnamespace
-            JOIN pg_am am ON am.oid = i.relam
             JOIN pg_attribute a ON a.attrelid = t.oid AND a.attnum = ANY(ix.indkey)
             WHERE n.nspname = @SchemaName AND t.relname = @TableName AND NOT ix.indisprimary
-            ORDER BY i.relname, a.attnum",
+            ORDER BY i.relname, array_position(ix.indkey::int2[], a.attnum)",
             new { SchemaName = schemaName, TableName = tableName });
 
-        // The raw query returns one row per index column, ordered by index name and column number;
+        // The raw query returns one row per index column, ordered by index name and key position;
         // grouping rebuilds one IndexSchema per index with its columns in that order.
         return results.GroupBy(i => new { i.indexname, i.isunique, i.isclustered })
             .Select(g => new IndexSchema

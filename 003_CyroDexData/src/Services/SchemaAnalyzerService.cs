@@ -548,11 +548,11 @@ public class SchemaAnalyzerService : ISchemaAnalyzerService
                 {
                     var issue = new MigrationIssue
                     {
-                        Severity = ParseSeverity(i.GetProperty("severity").GetString()),
+                        Severity = ParseSeverity(i.TryGetProperty("severity", out var sev) ? sev.GetString() : null),
                         Category = i.TryGetProperty("category", out var cat) ? cat.GetString() ?? "Other" : "Other",
                         AffectedTable = i.TryGetProperty("affectedTable", out var t) ? t.GetString() : null,
                         AffectedColumn = i.TryGetProperty("affectedColumn", out var c) && c.ValueKind != JsonValueKind.Null ? c.GetString() : null,
-                        Description = i.GetProperty("description").GetString() ?? "",
+                        Description = i.TryGetProperty("description", out var d) ? d.GetString() ?? "" : "",
                         AiSuggestion = i.TryGetProperty("suggestion", out var s) ? s.GetString() : null
                     };
                     issues.Add(issue);
@@ -561,7 +561,8 @@ public class SchemaAnalyzerService : ISchemaAnalyzerService
         }
         catch (JsonException)
         {
-            // Return empty list on parse error
+            // A reply that cannot be parsed is reported rather than read as "no issues found"
+            issues.Add(new MigrationIssue { Severity = MigrationIssueSeverity.Warning, Category = "Other", Description = "The AI's issue analysis could not be read." });
         }
 
         return issues;
@@ -672,7 +673,7 @@ public class SchemaAnalyzerService : ISchemaAnalyzerService
             
         return prop.ValueKind switch
         {
-            JsonValueKind.Number => prop.GetInt32(),
+            JsonValueKind.Number when prop.TryGetInt32(out var num) => num,
             JsonValueKind.String when int.TryParse(prop.GetString(), out var val) => val,
             _ => null
         };

@@ -12,12 +12,12 @@ namespace CyroDex.Data.Services
     {
         public string BuildConnectionString(DatabaseConnection connection)
         {
-            // ReadWriteCreate means opening a path that does not exist creates an empty database
-            // file there, so testing or reading a mistyped path leaves a new file behind.
+            // ReadWrite means opening a path that does not exist fails, so testing or reading a
+            // mistyped path reports it instead of creating an empty database file there.
             var builder = new SqliteConnectionStringBuilder
             {
                 DataSource = connection.Database,
-                Mode = SqliteOpenMode.ReadWriteCreate
+                Mode = SqliteOpenMode.ReadWrite
             };
             return builder.ConnectionString;
         }
