@@ -495,8 +495,8 @@ GO
     private static string QuoteIdentifier(DbConnection connection, string name) => connection switch
     {
         // Brackets are SQL Server's and SQLite's; MySQL quotes with backticks, PostgreSQL with double quotes.
-        MySqlConnector.MySqlConnection => $"`{name}`",
-        Npgsql.NpgsqlConnection => $"\"{name}\"",
+        MySqlConnector.MySqlConnection => MySqlConnectionService.QuoteIdentifier(name),
+        Npgsql.NpgsqlConnection => PostgreSqlConnectionService.QuoteIdentifier(name),
         _ => $"[{name}]"
     };
 

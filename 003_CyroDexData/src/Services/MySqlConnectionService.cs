@@ -84,7 +84,7 @@ public class MySqlConnectionService : IDatabaseConnectionService
         return schema;
     }
 
-    private static string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";
+    internal static string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";
 
     /// <summary>
     /// Quotes "table" or "database.table" for splicing into SQL that cannot take it as a parameter.

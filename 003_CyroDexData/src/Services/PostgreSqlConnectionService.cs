@@ -99,7 +99,7 @@ public class PostgreSqlConnectionService : IDatabaseConnectionService
         return schema;
     }
 
-    private static string QuoteIdentifier(string name)
+    internal static string QuoteIdentifier(string name)
     {
         // Doubling embedded quotes keeps the name a single identifier, so a name holding a double
         // quote cannot end the quoted part early.
