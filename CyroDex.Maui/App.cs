@@ -75,10 +75,10 @@ namespace CyroDex.Maui.Components
         protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
 #pragma warning disable
-            global::System.Collections.Generic.IEnumerable<global::System.Reflection.Assembly> __typeCheck1 = new global::System.Reflection.Assembly[] {
+            global::System.Collections.Generic.IEnumerable<global::System.Reflection.Assembly> additionalAssemblies = new global::System.Reflection.Assembly[] {
 typeof(global::CyroDex.UI.Pages.Home).Assembly
 };
-            global::Microsoft.AspNetCore.Components.RenderFragment<global::Microsoft.AspNetCore.Components.RouteData> __typeCheck2 = (global::Microsoft.AspNetCore.Components.RouteData routeData) => (__builder2) => {
+            global::Microsoft.AspNetCore.Components.RenderFragment<global::Microsoft.AspNetCore.Components.RouteData> found = (global::Microsoft.AspNetCore.Components.RouteData routeData) => (__builder2) => {
 // Sequence numbers are fixed constants that the renderer uses for diffing, so they must stay
 // stable and never be computed at runtime.
 __builder2.OpenComponent<global::Microsoft.AspNetCore.Components.RouteView>(4);
@@ -99,8 +99,8 @@ __builder2.CloseComponent();
             __builder.AddComponentParameter(1, nameof(global::Microsoft.AspNetCore.Components.Routing.Router.AppAssembly), global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(typeof(global::CyroDex.Maui.MauiProgram).Assembly));
             // Pages such as Home are in a separate assembly; without this entry the router cannot
             // match their routes.
-            __builder.AddComponentParameter(2, nameof(global::Microsoft.AspNetCore.Components.Routing.Router.AdditionalAssemblies), global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(__typeCheck1));
-            __builder.AddAttribute(3, nameof(global::Microsoft.AspNetCore.Components.Routing.Router.Found), __typeCheck2);
+            __builder.AddComponentParameter(2, nameof(global::Microsoft.AspNetCore.Components.Routing.Router.AdditionalAssemblies), global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(additionalAssemblies));
+            __builder.AddAttribute(3, nameof(global::Microsoft.AspNetCore.Components.Routing.Router.Found), found);
             __builder.CloseComponent();
         }
     }
