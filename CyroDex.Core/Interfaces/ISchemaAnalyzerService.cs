@@ -22,7 +22,7 @@ public interface ISchemaAnalyzerService
         DatabaseSchema targetSchema,
         List<TableMapping> mappings);
     
-    Task<System.String> ExplainMappingAsync(TableMapping mapping);
+    Task<string> ExplainMappingAsync(TableMapping mapping);
     
     /// <summary>
     /// Takes the user's free-text feedback and returns the revised list.

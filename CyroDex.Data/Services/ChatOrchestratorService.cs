@@ -120,7 +120,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
         var provider = _aiProviderFactory.GetProvider(activeProvider);
 
         // Send message to AI
-        var conversationHistoryCopy = ConversationHistory.Select(m => m).ToList();
+        var conversationHistoryCopy = ConversationHistory.ToList();
         try
         {
             var assistantResponse = await provider.SendMessageAsync(activeProvider, conversationHistoryCopy);
@@ -184,7 +184,7 @@ public class ChatOrchestratorService : IChatOrchestratorService
         var provider = _aiProviderFactory.GetProvider(activeProvider);
 
         // Create a copy of conversation history to avoid enumeration issues
-        var conversationHistoryCopy = ConversationHistory.Select(m => m).ToList();
+        var conversationHistoryCopy = ConversationHistory.ToList();
 
         var fullResponse = new StringBuilder();
         // Nothing here catches exceptions, unlike SendUserMessageAsync. A failure in the stream

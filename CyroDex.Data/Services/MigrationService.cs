@@ -376,8 +376,7 @@ GO
                                 c.ColumnName.Equals(targetColName, StringComparison.OrdinalIgnoreCase));
                             
                             // Convert value to match target column type
-                            var convertedValue = ConvertValueForTarget(value, targetCol);
-                            row[targetColName] = convertedValue;
+                            row[targetColName] = ConvertValueForTarget(value, targetCol);
                         }
                     }
 
