@@ -205,8 +205,6 @@ public class Migrate : ComponentBase, IDisposable
                 builder.CloseElement();
                 builder.OpenElement(87, "span");
                 builder.AddAttribute(88, "class", "message-time");
-                // Each iteration's doc is captured by its own lambda, so each remove button
-                // deletes its own document.
                 builder.AddContent(89, message.Timestamp.ToString("h:mm tt"));
                 builder.CloseElement();
                 builder.CloseElement();
@@ -388,6 +386,8 @@ public class Migrate : ComponentBase, IDisposable
                     builder.CloseElement();
                     builder.OpenElement(199, "button");
                     builder.AddAttribute(200, "class", "btn-remove");
+                    // Each iteration's doc is captured by its own lambda, so each remove button
+                    // deletes its own document.
                     builder.AddAttribute(201, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveDocument(doc.Id)));
                     builder.AddMarkupContent(202, "🗑\uFE0F");
                     builder.CloseElement();
